@@ -1,0 +1,23 @@
+using System;
+using System.Net.NetworkInformation;
+
+namespace OMWatcher
+{
+    public class RMSPing
+    {
+        static Ping ping = new Ping();
+
+        public string PingGo(String RMS)
+        {
+            int timeout = 5;  // 5 milliseconds
+            string response = "Fail";
+            try
+            {
+                PingReply reply = ping.Send(RMS, timeout);
+                response = Convert.ToString(reply.Status);
+            }
+            catch (Exception) { }
+            return response;
+        }
+    }
+}
