@@ -1,7 +1,7 @@
 using System;
 using System.Net.NetworkInformation;
 
-namespace OMWatcher
+namespace RMSPing
 {
     public class RMSPing
     {

@@ -1,4 +1,4 @@
-namespace OMWatcher
+namespace EventLogger
 {
     using System.Diagnostics;
 
