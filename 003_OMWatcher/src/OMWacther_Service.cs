@@ -132,6 +132,7 @@ namespace OMWatcher
         /// <param name="ServiceName"></param>
         private void CheckService(string ServiceName)
         {
+               _WasNotAuto = false;
                //Select the required service
                 ManagementObjectSearcher CurrentObject;
                if (ServiceName == "OMSDK")
