@@ -26,14 +26,21 @@ namespace System.ServiceProcess
             }
         }
 
+        // Running, or the state that a service which fails to start falls back to.
+        string StateAfterStart()
+        {
+            string[] row = RmsTable.Row(MachineName, ServiceName);
+            return row.Length > 3 ? row[3] : "Running";
+        }
+
         public void Start()
         {
-            RmsTable.Set(MachineName, ServiceName, 2, "Running");
+            RmsTable.Set(MachineName, ServiceName, 2, StateAfterStart());
         }
 
         public void Continue()
         {
-            RmsTable.Set(MachineName, ServiceName, 2, "Running");
+            RmsTable.Set(MachineName, ServiceName, 2, StateAfterStart());
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)

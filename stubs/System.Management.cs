@@ -1,7 +1,8 @@
 // Stand-in for the RMS's WMI (System.Management), built where the real one cannot be had.
 // It holds only the members that OMWacther_Service calls. The RMS is a plain text table,
 // rms/<machine>.txt beside OMWatcher.exe, one line per service: name, start mode
-// (Auto, Manual, Disabled) and state (Running, Stopped, Paused), e.g. "OMSDK Auto Running".
+// (Auto, Manual, Disabled) and state (Running, Stopped, Paused), e.g. "OMSDK Auto Running",
+// and, for a service that fails to start, the state it falls back to, e.g. "OMSDK Auto Stopped Stopped".
 // stubs/ServiceController.cs reads and writes the same table.
 using System.Collections.Generic;
 using System.IO;
@@ -26,7 +27,7 @@ namespace System.Management
         internal static string[] Row(string machine, string service)
         {
             return File.ReadAllLines(PathOf(machine)).Select(Split)
-                .FirstOrDefault(row => row.Length == 3 && row[0] == service);
+                .FirstOrDefault(row => row.Length >= 3 && row[0] == service);
         }
 
         internal static void Set(string machine, string service, int column, string value)
@@ -35,7 +36,7 @@ namespace System.Management
             for (int i = 0; i < lines.Length; i++)
             {
                 string[] row = Split(lines[i]);
-                if (row.Length == 3 && row[0] == service)
+                if (row.Length >= 3 && row[0] == service)
                 {
                     row[column] = value;
                     lines[i] = string.Join(" ", row);
