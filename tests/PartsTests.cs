@@ -28,8 +28,6 @@ namespace OMWatcher.Tests
         public void PingGoGivesTheReplyStatusOrFail()
         {
             RMSPing.RMSPing ping = new RMSPing.RMSPing();
-            // The first ping also compiles Mono's ICMP code, which may outlast its 5 ms timeout.
-            ping.PingGo("localhost");
 
             Assert.Equal("Success", ping.PingGo("localhost"));
             Assert.Equal("Fail", ping.PingGo("rms.invalid"));

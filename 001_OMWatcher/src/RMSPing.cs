@@ -9,7 +9,7 @@ namespace RMSPing
 
         public string PingGo(String RMS)
         {
-            int timeout = 5;  // 5 milliseconds
+            int timeout = 5000;  // 5 seconds
             string response = "Fail";
             try
             {
