@@ -43,10 +43,15 @@ namespace System.ServiceProcess
             RmsTable.Set(MachineName, ServiceName, 2, StateAfterStart());
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
+            DateTime until = DateTime.UtcNow + timeout;
             while (Status != desiredStatus)
             {
+                if (DateTime.UtcNow > until)
+                {
+                    throw new TimeoutException(ServiceName + " did not reach " + desiredStatus + " in time.");
+                }
                 Thread.Sleep(250);
             }
         }

@@ -63,6 +63,20 @@ namespace OMWatcher.Tests
         }
 
         [Fact]
+        public void AServiceThatDoesNotReachRunningIsReportedAndTheOthersAreStillChecked()
+        {
+            // OMSDK stops again as it is started; the ticks that come while it is waited for are skipped.
+            using (ServiceRun run = new ServiceRun("localhost", "OMSDK Auto Stopped Stopped\nOMCFG Auto Running\nHealthService Auto Paused\n", "False"))
+            {
+                ServiceRun.WaitFor(() => run.ReceivedMails().Count == 1);
+
+                Assert.Equal(new long[] { 15154, 15154, 15155 }, run.EventIds().Take(3));
+                Assert.Contains("OMSDK did not reach Running", run.Events()[1].Message);
+                Assert.Contains("Subject: StoppedSubject HealthService|Paused|", run.ReceivedMails()[0]);
+            }
+        }
+
+        [Fact]
         public void AnRmsThatCannotBeQueriedIsReported()
         {
             using (ServiceRun run = new ServiceRun("localhost", null, "False"))

@@ -111,6 +111,9 @@ namespace OMWatcher
                 }
             }
             
+            //A service's wait may last a poll: skip this tick while the last one still checks the services.
+            if (!System.Threading.Monitor.TryEnter(_OMServices))
+            { return; }
             try
             {
                 foreach (string OMService in _OMServices)
@@ -124,6 +127,8 @@ namespace OMWatcher
                 _WriteToEventlog.WriteToEventlog(@"An error has occured whilst querying the OpsMgr services on the RMS. This error can be triggered by one of the following;" + System.Environment.NewLine + System.Environment.NewLine + @" * WMI is not functioning correctly on the RMS" + System.Environment.NewLine + @" * The Service Account used to run OMWatcher does not have Administrative rights on the RMS" + System.Environment.NewLine + @" * The server you are querying does not have any OpsMgr related services installed" + System.Environment.NewLine + System.Environment.NewLine + "See below for further information:" + System.Environment.NewLine + ex.Message + ex.Source + ex.InnerException + ex.HelpLink + System.Environment.NewLine + "If you are unable to resolve this issue, please send an email to support@vendor.example. Please paste in the information for this Event.", 1, 15150);
 
             }
+            finally
+            { System.Threading.Monitor.Exit(_OMServices); }
         }
 
         /// <summary>
@@ -202,7 +207,7 @@ namespace OMWatcher
                                     + "Please look for an event with ID 15155 to confirm that the service has been restarted successfully.", 1, 15154);
                                 _ServiceStatus = "Stopped";
                                 controller.Start();
-                                controller.WaitForStatus(ServiceControllerStatus.Running);
+                                controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(OMWTimer.Interval));
                                 
                                 if (_WasNotAuto)
                                 { SendEmail("StopNotAuto", ServiceName); }
@@ -220,7 +225,7 @@ namespace OMWatcher
                             {
                                 _ServiceStatus = "Paused"; 
                                 controller.Continue();
-                                controller.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);
+                                controller.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(OMWTimer.Interval));
                                
                                 //Log and Email Sending Code
                                 _WriteToEventlog.WriteToEventlog("The OMWatcher service has recovered the " + ServiceName + " service which had " + _ServiceStatus + ". The service is now Running.", 3, 15155);
