@@ -151,43 +151,43 @@ namespace OMWatcher
                { CurrentObject = new ManagementObjectSearcher(); }
 
 
-               ManagementObjectCollection queryCollectionOMSDK = CurrentObject.Get();
+               ManagementObjectCollection queryCollection = CurrentObject.Get();
 
                 //Check if the StartMode of the required serivce is 'not Auto' and correct if
                 //this is the case.
-                foreach (ManagementObject mo in queryCollectionOMSDK)
+                foreach (ManagementObject mo in queryCollection)
                 {
                  if(Convert.ToString(mo.GetPropertyValue("StartMode")) != "Auto")
                  {
                      _StartMode = Convert.ToString(mo.GetPropertyValue("StartMode"));
-                    ManagementBaseObject inParamsOMSDK = mo.GetMethodParameters("ChangeStartMode");
+                    ManagementBaseObject inParams = mo.GetMethodParameters("ChangeStartMode");
 
-                    inParamsOMSDK["startmode"] = "Automatic";
+                    inParams["startmode"] = "Automatic";
 
-                    ManagementBaseObject outParamsOMSDK = mo.InvokeMethod("ChangeStartMode",inParamsOMSDK, null);
+                    ManagementBaseObject outParams = mo.InvokeMethod("ChangeStartMode",inParams, null);
                     
                     _WriteToEventlog.WriteToEventlog("The " + ServiceName + " service is currently set to " + _StartMode + ". OMWatcher will attempt to rectify this issue by setting the " + ServiceName + " service to Automatic." + System.Environment.NewLine + "Please look for an event with ID 15153 to confirm that the service has been set to Automatic.", 1, 15152);
-                    inParamsOMSDK.Dispose();
-                    outParamsOMSDK.Dispose();
+                    inParams.Dispose();
+                    outParams.Dispose();
                     _WasNotAuto = true;
                  }  
                 }
 
-                   queryCollectionOMSDK.Dispose();
-                   queryCollectionOMSDK = null;
+                   queryCollection.Dispose();
+                   queryCollection = null;
                 
                    // double check to confirm that the service has indeed been repair and was in a 'Not Auto' state
                    //Identical 'foreach' used to double check that the service has been success repaired.
-                    queryCollectionOMSDK = CurrentObject.Get();
-                       foreach (ManagementObject mo in queryCollectionOMSDK)
+                    queryCollection = CurrentObject.Get();
+                       foreach (ManagementObject mo in queryCollection)
                        {
                              if(Convert.ToString(mo.GetPropertyValue("StartMode")) == "Auto" && _WasNotAuto)
                              {   
                                     _WriteToEventlog.WriteToEventlog("The " + ServiceName + " service has successfully been set to Automatic.", 3, 15153);
                              }
                         }
-                       queryCollectionOMSDK.Dispose();
-                       queryCollectionOMSDK = null;
+                       queryCollection.Dispose();
+                       queryCollection = null;
                        CurrentObject.Dispose();
                        CurrentObject = null;
                        GC.Collect();
