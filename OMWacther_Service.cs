@@ -51,11 +51,11 @@ namespace OMWatcher
             controller.MachineName = _RMS;
             ms = new ManagementScope(@"\\" + _RMS + @"\root\cimv2");
             sqOMSDK = new SelectQuery
-                (string.Format("SELECT * FROM Win32_Service WHERE Name = 'OMSDK'"));
+                ("SELECT * FROM Win32_Service WHERE Name = 'OMSDK'");
             sqOMCFG = new SelectQuery
-                (string.Format("SELECT * FROM Win32_Service WHERE Name = 'OMCFG'"));
+                ("SELECT * FROM Win32_Service WHERE Name = 'OMCFG'");
             sqHS = new SelectQuery
-                (string.Format("SELECT * FROM Win32_Service WHERE Name = 'HealthService'"));
+                ("SELECT * FROM Win32_Service WHERE Name = 'HealthService'");
 
             qsOMSDK = new ManagementObjectSearcher(ms, sqOMSDK);
             qsOMCFG = new ManagementObjectSearcher(ms, sqOMCFG);
@@ -255,7 +255,7 @@ namespace OMWatcher
             
             if (ServiceStatus == "Stopped" | ServiceStatus == "Paused")
             {
-                Body =  @System.Configuration.ConfigurationSettings.AppSettings["StoppedBody"];
+                Body =  System.Configuration.ConfigurationSettings.AppSettings["StoppedBody"];
                  _Subject =System.Configuration.ConfigurationSettings.AppSettings["StoppedSubject"];
                  _Subject = String.Format(_Subject, OMServiceName, _ServiceStatus, _StartMode, _RMS);
                  Body = String.Format(Body, OMServiceName, _ServiceStatus, _StartMode, _RMS);
@@ -265,7 +265,7 @@ namespace OMWatcher
             
             if (ServiceStatus == "StopNotAuto")
             {
-                 Body =  @System.Configuration.ConfigurationSettings.AppSettings["StopNotAutoBody"];
+                 Body =  System.Configuration.ConfigurationSettings.AppSettings["StopNotAutoBody"];
                  Body = String.Format(Body, OMServiceName, _ServiceStatus, _StartMode, _RMS);
                  _Subject =System.Configuration.ConfigurationSettings.AppSettings["StopNotAutoSubject"];
                  _Subject = String.Format(_Subject, OMServiceName, _ServiceStatus, _StartMode, _RMS);
@@ -275,7 +275,7 @@ namespace OMWatcher
             
             if (ServiceStatus == "PingFail")
             {
-                 Body =  @System.Configuration.ConfigurationSettings.AppSettings["PingFailBody"];
+                 Body =  System.Configuration.ConfigurationSettings.AppSettings["PingFailBody"];
                  Body = String.Format(Body, OMServiceName, _ServiceStatus, _StartMode, _RMS);
                  _Subject =System.Configuration.ConfigurationSettings.AppSettings["PingFailSubject"];
                  _Subject = String.Format(_Subject, OMServiceName, _ServiceStatus, _StartMode, _RMS);
