@@ -4,7 +4,7 @@ using Xunit;
 
 namespace OMWatcher.Tests
 {
-    public class PartsTests
+    public class RMSPingAndEventloggerTests
     {
         [Fact]
         public void EventloggerCreatesTheSourceFirstThenWritesToJALBEVIK()
